@@ -1,0 +1,7 @@
+namespace ValdaRix.Utilities
+{
+    public class RALNEZODummyThread
+    {
+        public bool IsAlive { get { return true; } }
+    }
+}
