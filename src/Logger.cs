@@ -267,6 +267,7 @@ namespace ValdaRix.Utilities
 
         public void StopLog()
         {
+            FlushMsg();
         }
 
 

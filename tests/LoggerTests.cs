@@ -123,6 +123,16 @@ namespace ValdaRix.Utilities.Tests
         }
 
         [Fact]
+        public void StopLogAppendsTheStopMarker()
+        {
+            _logger.StopLog();
+
+            string last = LogLines().Last();
+            Assert.Matches(@"^\*{5} LoggerTests Stopped: .+ \*{5}$", last);
+            Assert.NotEmpty(EventsWith(last));
+        }
+
+        [Fact]
         public void LogFileCleanRemovesOnlyOldMatchingLogs()
         {
             string folder = Path.Combine(_fixture.Folder, "clean" + _id);
