@@ -132,8 +132,6 @@ namespace ValdaRix.Utilities
             timeStamp.Replace(":", "");
             timeStamp.Replace(" ", "");
             string stamp = timeStamp.ToString();
-            // The raw name is used here while ShortName is lower-cased; the cleanup pattern built
-            // from ShortName still matches because Windows file matching ignores case.
             LogName = string.Format("{0}{1}.log", name, stamp);
 
             if (LogToFile && (false == System.IO.Directory.Exists(LogPath)))
@@ -180,7 +178,7 @@ namespace ValdaRix.Utilities
                 // Created only for its constructor, which deletes matching logs untouched for 7
                 // days. It runs after the start marker is written, so a failure here can still be
                 // logged to the new file.
-                LogFileClean logFilecln = new LogFileClean(LogPath, string.Format("{0}*.log", ShortName), new TimeSpan(7, 0, 0, 0), this);
+                LogFileClean logFilecln = new LogFileClean(LogPath, string.Format("{0}*.log", name), new TimeSpan(7, 0, 0, 0), this);
             }
         }
 

@@ -12,7 +12,7 @@ namespace ValdaRix.Utilities.Tests
     public class LoggerFixture : IDisposable
     {
         public const string AppName = "LoggerTests";
-        public const string OldLog = "myapp20200101T000000.log";
+        public const string OldLog = "MyApp20200101T000000.log";
 
         private string _folder;
         public string Folder
@@ -26,7 +26,7 @@ namespace ValdaRix.Utilities.Tests
             Directory.CreateDirectory(_folder);
             WriteAged(_folder, OldLog, 10);
 
-            RALNEZOLogger.InitLogFile(AppName, _folder, "myapp", RALNEZOLogLevel.INFO);
+            RALNEZOLogger.InitLogFile(AppName, _folder, "MyApp", RALNEZOLogLevel.INFO);
             RALNEZOLogger.GetInstance();
         }
 
@@ -72,7 +72,7 @@ namespace ValdaRix.Utilities.Tests
         [Fact]
         public void StartWritesTheMarkerAndRemovesOldLogs()
         {
-            Assert.Matches(@"^myapp\d{8}T\d{6}\.log$", RALNEZOLogger.LogName);
+            Assert.Matches(@"^MyApp\d{8}T\d{6}\.log$", RALNEZOLogger.LogName);
             string[] lines = LogLines();
             Assert.Matches(@"^\*{5} LoggerTests Started: .+ \*{5}$", lines[0]);
             Assert.True(_logger.LogThread.IsAlive);
