@@ -168,9 +168,11 @@ namespace ValdaRix.Utilities
             if (_IsAdministrater)
             {
                 // Source is set each time because writes go through this EventLog base instance
-                // under the application name.
+                // under the application name. It is set even with event logging off, so turning
+                // it on later still has a source.
                 Source = strApp;
-                WriteEntry(logstart, EventLogEntryType.Information);
+                if (LogToNT)
+                    WriteEntry(logstart, EventLogEntryType.Information);
             }
 
             if (LogToFile)
@@ -192,15 +194,19 @@ namespace ValdaRix.Utilities
 
             if (LogToFile)
             {
-                StreamWriter sw2 = System.IO.File.AppendText(LogPath + "\\" + LogName);
-                sw2.WriteLine(restart);
-                sw2.Close();
+                lock (_ClassLock)
+                {
+                    StreamWriter sw2 = System.IO.File.AppendText(LogPath + "\\" + LogName);
+                    sw2.WriteLine(restart);
+                    sw2.Close();
+                }
             }
 
             if (_IsAdministrater)
             {
                 Source = appName;
-                WriteEntry(restart, EventLogEntryType.Information);
+                if (LogToNT)
+                    WriteEntry(restart, EventLogEntryType.Information);
             }
         }
 
@@ -277,12 +283,15 @@ namespace ValdaRix.Utilities
 
             if (LogToFile)
             {
-                StreamWriter sw3 = System.IO.File.AppendText(LogPath + "\\" + LogName);
-                sw3.WriteLine(logstop);
-                sw3.Close();
+                lock (_ClassLock)
+                {
+                    StreamWriter sw3 = System.IO.File.AppendText(LogPath + "\\" + LogName);
+                    sw3.WriteLine(logstop);
+                    sw3.Close();
+                }
             }
 
-            if (_IsAdministrater)
+            if (LogToNT && _IsAdministrater)
                 WriteEntry(logstop);
 
         }
@@ -313,14 +322,14 @@ namespace ValdaRix.Utilities
                     break;
             }
 
-            // DateTime.Now is read twice, so close to midnight the time and the date can come from
-            // different days.
-            return string.Format("{0} {1} {2}: ", lvl, DateTime.Now.ToString("HH:mm:ss:fff"), DateTime.Now.ToShortDateString());
+            // DateTime.Now is read once, so the time and the date always come from the same day.
+            DateTime now = DateTime.Now;
+            return string.Format("{0} {1} {2}: ", lvl, now.ToString("HH:mm:ss:fff"), now.ToShortDateString());
         }
 
         /// <summary>
         /// Nothing is queued. Each call opens, appends to, and closes the file on the calling
-        /// thread, and no lock is taken.
+        /// thread, under the class lock, so two threads never have the file open at once.
         /// </summary>
         private void WriteQueue(RALNEZOLogLevel level, string Msg)
         {
@@ -330,9 +339,12 @@ namespace ValdaRix.Utilities
                 string message = WriteString(level);
                 if (LogToFile)
                 {
-                    StreamWriter sw = System.IO.File.AppendText(LogPath + "\\" + LogName);
-                    sw.WriteLine(message + Msg);
-                    sw.Close();
+                    lock (_ClassLock)
+                    {
+                        StreamWriter sw = System.IO.File.AppendText(LogPath + "\\" + LogName);
+                        sw.WriteLine(message + Msg);
+                        sw.Close();
+                    }
                 }
                 // Only ERROR and FORCE reach the event log, even when the level filter lets lower
                 // levels into the file.
@@ -524,8 +536,8 @@ namespace ValdaRix.Utilities
         }
 
         /// <summary>
-        /// Keeps only lines whose third space-separated field parses as a date newer than the
-        /// cutoff. This is the date position in the "[LEVEL] time date:" prefix.
+        /// Keeps only lines whose third space-separated field, less its colon, parses as a date
+        /// newer than the cutoff. This is the date position in the "[LEVEL] time date:" prefix.
         /// </summary>
         private void PurgeOlderLogEntries(TimeSpan time)
         {
@@ -544,7 +556,7 @@ namespace ValdaRix.Utilities
                     string[] strs = str.Split(delimiterChars);
                     // A line with fewer than three fields throws IndexOutOfRange, and a line whose
                     // field does not parse is dropped.
-                    if (DateTime.TryParse(strs[2], out dt))
+                    if (DateTime.TryParse(strs[2].TrimEnd(':'), out dt))
                     {
                         if (dt > DateTime.Now.Subtract(time))
                             outfile.WriteLine(str);

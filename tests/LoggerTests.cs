@@ -91,6 +91,14 @@ namespace ValdaRix.Utilities.Tests
         }
 
         [Fact]
+        public void LogMsgFromManyThreadsKeepsEveryLine()
+        {
+            System.Threading.Tasks.Parallel.For(0, 200, i => _logger.LogMsg(RALNEZOLogLevel.INFO, _id + " " + i));
+
+            Assert.Equal(200, LogLines().Count(l => l.Contains(_id)));
+        }
+
+        [Fact]
         public void LogMsgWithSourceNamesShortNameAndSource()
         {
             _logger.LogMsg(RALNEZOLogLevel.WARNING, "Parser", _id);
