@@ -125,14 +125,11 @@ namespace ValdaRix.Utilities
 
             // The sortable "s" format, e.g. 2024-03-05T14:07:09, loses its dashes and colons below
             // and becomes 20240305T140709, which keeps the name valid on Windows.
-            string timeStampDT = timeStampCommon.ToString("s");
-
-            StringBuilder timeStamp = new StringBuilder(timeStampDT);
+            StringBuilder timeStamp = new StringBuilder(timeStampCommon.ToString("s"));
             timeStamp.Replace("-", "");
             timeStamp.Replace(":", "");
             timeStamp.Replace(" ", "");
-            string stamp = timeStamp.ToString();
-            LogName = string.Format("{0}{1}.log", name, stamp);
+            LogName = string.Format("{0}{1}.log", name, timeStamp.ToString());
 
             if (LogToFile && (false == System.IO.Directory.Exists(LogPath)))
             {
@@ -180,7 +177,7 @@ namespace ValdaRix.Utilities
                 // Created only for its constructor, which deletes matching logs untouched for 7
                 // days. It runs after the start marker is written, so a failure here can still be
                 // logged to the new file.
-                LogFileClean logFilecln = new LogFileClean(LogPath, string.Format("{0}*.log", name), new TimeSpan(7, 0, 0, 0), this);
+                new LogFileClean(LogPath, string.Format("{0}*.log", name), new TimeSpan(7, 0, 0, 0), this);
             }
         }
 
@@ -189,8 +186,7 @@ namespace ValdaRix.Utilities
             // Uses the static application name, not the one captured at construction, so a later
             // InitLogFile call changes the name shown in the marker.
             string appName = RALNEZOAppName;
-            DateTime timestamp = DateTime.Now;
-            string restart = string.Format("***** {0} Restarted: {1} *****", appName, timestamp.ToString());
+            string restart = string.Format("***** {0} Restarted: {1} *****", appName, DateTime.Now.ToString());
 
             if (LogToFile)
             {
@@ -278,8 +274,7 @@ namespace ValdaRix.Utilities
         // Writes the stop marker out to the log file and NT's log system.
         private void FlushMsg()
         {
-            DateTime logstopTimestamp = DateTime.Now;
-            string logstop = string.Format("***** {0} Stopped: {1} *****", RALNEZOAppName, logstopTimestamp.ToString());
+            string logstop = string.Format("***** {0} Stopped: {1} *****", RALNEZOAppName, DateTime.Now.ToString());
 
             if (LogToFile)
             {
@@ -370,8 +365,7 @@ namespace ValdaRix.Utilities
 
         private bool CloseUIQueue(string QueueName)
         {
-            bool res = true;
-            return res;
+            return true;
         }
     }
 
