@@ -155,9 +155,9 @@ namespace ValdaRix.Utilities
 
             if (LogToFile)
             {
-                StreamWriter sw1 = System.IO.File.AppendText(LogPath + "\\" + LogName);
-                sw1.WriteLine(logstart);
-                sw1.Close();
+                StreamWriter sw = System.IO.File.AppendText(LogPath + "\\" + LogName);
+                sw.WriteLine(logstart);
+                sw.Close();
             }
 
             // Event log writes need a registered source; this runs only when the process is a
@@ -192,9 +192,9 @@ namespace ValdaRix.Utilities
             {
                 lock (_ClassLock)
                 {
-                    StreamWriter sw2 = System.IO.File.AppendText(LogPath + "\\" + LogName);
-                    sw2.WriteLine(restart);
-                    sw2.Close();
+                    StreamWriter sw = System.IO.File.AppendText(LogPath + "\\" + LogName);
+                    sw.WriteLine(restart);
+                    sw.Close();
                 }
             }
 
@@ -280,9 +280,9 @@ namespace ValdaRix.Utilities
             {
                 lock (_ClassLock)
                 {
-                    StreamWriter sw3 = System.IO.File.AppendText(LogPath + "\\" + LogName);
-                    sw3.WriteLine(logstop);
-                    sw3.Close();
+                    StreamWriter sw = System.IO.File.AppendText(LogPath + "\\" + LogName);
+                    sw.WriteLine(logstop);
+                    sw.Close();
                 }
             }
 
